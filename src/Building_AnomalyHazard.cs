@@ -61,7 +61,7 @@ namespace TheZoneAnomalies
             int myId = thingIDNumber;
             IntVec3 myPos = Position;
 
-            System.Collections.Generic.List<Building> all = map.listerBuildings.allBuildingsColonist;
+            System.Collections.Generic.List<Building> all = map.listerBuildings.allBuildingsNonColonist;
             for (int i = 0; i < all.Count; i++)
             {
                 if (all[i] == this) continue;
@@ -167,18 +167,25 @@ namespace TheZoneAnomalies
         // it from firing repeatedly.
         public void TriggerWildAnimalPanic()
         {
+            TriggerWildAnimalPanic(this, AnimalPanicRadius, ref nextAnimalPanicTick);
+        }
+
+        // The panic rule shared with Thing_PatrollingAnomaly: wild animals within radius of the
+        // source flee, at most once per cooldown stamped in nextAnimalPanicTick.
+        internal static void TriggerWildAnimalPanic(Thing source, int radius, ref int nextAnimalPanicTick)
+        {
             int tick = Find.TickManager.TicksGame;
             if (tick < nextAnimalPanicTick) return;
             // The cooldown is stamped before the scan, so a panic at tick 5000 blocks further
             // panics until tick 5300.
             nextAnimalPanicTick = tick + 300;
 
-            Map map = Map;
+            Map map = source.Map;
             if (map == null) return;
 
-            int r = AnimalPanicRadius;
+            int r = radius;
             int rSq = r * r;
-            IntVec3 center = Position;
+            IntVec3 center = source.Position;
 
             for (int dx = -r; dx <= r; dx++)
             {
@@ -202,7 +209,7 @@ namespace TheZoneAnomalies
                             // Don't restart the flee of animals already fleeing.
                             && p.CurJobDef != JobDefOf.Flee)
                         {
-                            p.mindState.StartFleeingBecauseOfPawnAction(this);
+                            p.mindState.StartFleeingBecauseOfPawnAction(source);
                         }
                     }
                 }
