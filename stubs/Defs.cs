@@ -83,7 +83,7 @@ namespace Verse
     }
 
     public class DamageDef : Def { }
-    public class SoundDef : Def { }
+    public class SoundDef : Def { public string clipPath; }
     public class FleckDef : Def { }
     public class JobDef : Def { }
     public class MentalStateDef : Def { }
