@@ -153,13 +153,15 @@ namespace Verse
             map.FillComponents();
             PlayerStartSpot = playerStart;
             Rand.Seed = seed;
+            TerrainDef waterDef = DefDatabase<TerrainDef>.GetNamed("WaterShallow"), soilDef = DefDatabase<TerrainDef>.GetNamed("Soil");
+            ThingDef rockDef = DefDatabase<ThingDef>.GetNamed("Granite"), plantDef = DefDatabase<ThingDef>.GetNamed("Plant_Grass");
             foreach (IntVec3 c in new CellRect { maxX = size.x - 1, maxZ = size.z - 1 }.Cells)
             {
                 bool wet = Rand.Chance(water);
-                map.terrainGrid.SetTerrain(c, DefDatabase<TerrainDef>.GetNamed(wet ? "WaterShallow" : "Soil"));
+                map.terrainGrid.SetTerrain(c, wet ? waterDef : soilDef);
                 if (wet) continue;
-                if (Rand.Chance(rock)) GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("Granite"), c, map);
-                else if (Rand.Chance(plants)) GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("Plant_Grass"), c, map);
+                if (Rand.Chance(rock)) GenSpawn.Spawn(rockDef, c, map);
+                else if (Rand.Chance(plants)) GenSpawn.Spawn(plantDef, c, map);
             }
             foreach (GenStepDef step in mapGenerator.genSteps.OrderBy(s => s.order))
             {
