@@ -64,6 +64,7 @@ namespace Verse
             if (destroyed) return;
             if (Spawned) DeSpawn(mode);
             destroyed = true;
+            Tally.Add("destroyed", def.defName);
         }
 
         /// <summary>The tick manager's entry point; things override Tick.</summary>
