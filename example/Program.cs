@@ -8,7 +8,7 @@ using UnityEngine;
 using Verse;
 
 string root = Directory.GetCurrentDirectory();
-string config = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "TheZoneAnomalies-config");
+string config = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "TheZoneAnomalies-config-" + Guid.NewGuid());
 LoadedModManager.LoadAll(Path.Combine(root, "stubs", "Data"), root, Assembly.Load("TheZoneAnomalies"), config);
 Map map = null;
 
