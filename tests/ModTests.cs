@@ -21,6 +21,7 @@ namespace TheZoneAnomalies.Tests
             Assert.Equal(9, TheZoneAnomaliesMod.Settings.maxClusterCount);
             Assert.False(TheZoneAnomaliesMod.Settings.IsEnabled("Zone_Tesla"));
             Assert.Contains("[The Zone - Anomalies] loaded.", Log.Lines);
+            Assert.Equal(new[] { "[The Zone - Anomalies] loaded." }, LoadLines);
         }
 
         [Fact]

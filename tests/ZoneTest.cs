@@ -15,6 +15,7 @@ namespace TheZoneAnomalies.Tests
     public abstract class ZoneTest
     {
         private static readonly List<ThingDef> StepDefs;
+        protected static readonly List<string> LoadLines;
 
         static ZoneTest()
         {
@@ -23,6 +24,7 @@ namespace TheZoneAnomalies.Tests
             LoadedModManager.LoadAll(Path.Combine(root, "stubs", "Data"), root, typeof(TheZoneAnomaliesMod).Assembly,
                 Path.Combine(Path.GetTempPath(), "zone-tests-config"));
             StepDefs = Step.anomalyDefs.ToList();
+            LoadLines = Log.Lines.ToList();
         }
 
         protected ZoneTest()
