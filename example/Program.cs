@@ -72,8 +72,9 @@ foreach (string raw in File.ReadAllLines(args[0]))
             map = Find.Maps.Last();
             break;
         case "cost":
+            IntVec3 costCell = Cell(a, 1);
             foreach (Pawn p in map.listerThings.AllThings.OfType<Pawn>())
-                Console.WriteLine($"  path cost at {Cell(a, 1)} for {p}: {PathCost.At(map, Cell(a, 1), p)}");
+                Console.WriteLine($"  path cost at {costCell} for {p}: {PathCost.At(map, costCell, p)}");
             break;
         case "state":
             PrintState();

@@ -231,7 +231,7 @@ namespace Verse
             if (type == typeof(IntVec3)) return IntVec3.FromString(text);
             if (typeof(Def).IsAssignableFrom(type))
             {
-                object def = typeof(DefDatabase<>).MakeGenericType(type).GetMethod("GetNamedSilentFail").Invoke(null, new object[] { text });
+                object def = NamedDef(type, text);
                 if (def == null) Log.Error($"Could not resolve cross-reference to {type.Name} named {text}.");
                 return def;
             }
@@ -253,12 +253,15 @@ namespace Verse
             return obj;
         }
 
+        private static object NamedDef(Type type, string defName) =>
+            typeof(DefDatabase<>).MakeGenericType(type).GetMethod("GetNamedSilentFail").Invoke(null, new object[] { defName });
+
         private static void FillDefOfs()
         {
             foreach (Type t in AllTypes.Where(t => t.IsDefined(typeof(DefOf), false)))
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.Static))
                 {
-                    object def = typeof(DefDatabase<>).MakeGenericType(f.FieldType).GetMethod("GetNamedSilentFail").Invoke(null, new object[] { f.Name });
+                    object def = NamedDef(f.FieldType, f.Name);
                     if (def == null) Log.Error($"Failed to find {f.FieldType.Name} named {f.Name} for {t.Name}.");
                     f.SetValue(null, def);
                 }

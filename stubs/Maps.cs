@@ -11,7 +11,7 @@ namespace Verse
         private readonly Map map;
         private readonly List<Thing>[] cells;
         public ThingGrid(Map map) { this.map = map; cells = new List<Thing>[map.Size.x * map.Size.z]; }
-        public List<Thing> ThingsListAt(IntVec3 c) => cells[c.z * map.Size.x + c.x] ?? (cells[c.z * map.Size.x + c.x] = new List<Thing>());
+        public List<Thing> ThingsListAt(IntVec3 c) => cells[map.CellIndex(c)] ??= new List<Thing>();
         public void Register(Thing t) { if (t.Position.InBounds(map)) ThingsListAt(t.Position).Add(t); }
         public void Deregister(Thing t) { if (t.Position.InBounds(map)) ThingsListAt(t.Position).Remove(t); }
     }
@@ -21,8 +21,8 @@ namespace Verse
         private readonly Map map;
         public TerrainDef[] grid;
         public TerrainGrid(Map map) { this.map = map; grid = new TerrainDef[map.Size.x * map.Size.z]; }
-        public TerrainDef TerrainAt(IntVec3 c) => grid[c.z * map.Size.x + c.x];
-        public void SetTerrain(IntVec3 c, TerrainDef def) => grid[c.z * map.Size.x + c.x] = def;
+        public TerrainDef TerrainAt(IntVec3 c) => grid[map.CellIndex(c)];
+        public void SetTerrain(IntVec3 c, TerrainDef def) => grid[map.CellIndex(c)] = def;
     }
 
     public class ListerThings
@@ -69,6 +69,8 @@ namespace Verse
             thingGrid = new ThingGrid(this);
             terrainGrid = new TerrainGrid(this);
         }
+
+        public int CellIndex(IntVec3 c) => c.z * Size.x + c.x;
 
         public T GetComponent<T>() where T : MapComponent => components.OfType<T>().FirstOrDefault();
 
