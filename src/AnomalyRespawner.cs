@@ -3,8 +3,8 @@
  * map's tracker reports an earlier spawn. When it proceeds, DestroyAllAnomalies removes every
  * hazard building and patroller. The shared AnomalyClusters gen step is then loaded with the
  * tracker's saved start spot, the current cluster count and the settings-filtered def list before
- * Generate runs. The start-spot override is cleared in a finally block, so it lasts only for this
- * one Generate call.
+ * Generate runs. The start-spot override is cleared and the full def list put back in a finally
+ * block, so both last only for this one Generate call.
  */
 using System.Linq;
 using RimWorld;
@@ -48,11 +48,12 @@ namespace TheZoneAnomalies
             // Re-apply live settings so respawn reflects the current cluster
             // count and enabled anomaly types.
             ModSettings_TheZoneAnomalies settings = TheZoneAnomaliesMod.Settings;
+            System.Collections.Generic.List<ThingDef> allDefs = clustersStep.anomalyDefs;
             if (settings != null)
             {
                 clustersStep.clusterCount = settings.EffectiveClusterCount;
-                // Example: a pool of three defs with one disabled in settings leaves two, and that
-                // shorter list is written back onto the gen step.
+                // Example: a pool of three defs with one disabled in settings leaves two for this
+                // Generate; the full pool is restored afterwards, so a type enabled again returns.
                 clustersStep.anomalyDefs = FilterEnabledDefs(clustersStep.anomalyDefs);
             }
 
@@ -69,6 +70,7 @@ namespace TheZoneAnomalies
             finally
             {
                 clustersStep.playerStartOverride = null;
+                clustersStep.anomalyDefs = allDefs;
             }
 
             Log.Message("[TheZoneAnomalies] Anomaly clusters respawned during emission.");

@@ -128,26 +128,27 @@ namespace TheZoneAnomalies
 
         /// <summary>
         /// Sounds, the pull effecter and the slow and lock hediffs are torn down before the base
-        /// call while parent.Map is still set; RemoveAllHediffs needs the map to find pawns.
+        /// call; parent.Map is already null here, so RemoveAllHediffs is handed the map to find
+        /// pawns on.
         /// </summary>
         public override void PostDeSpawn(Map map, DestroyMode mode = DestroyMode.Vanish)
         {
             EndAllSustainers();
             CleanupPullEffecter();
-            RemoveAllHediffs();
+            RemoveAllHediffs(map);
             base.PostDeSpawn(map, mode);
         }
 
         /// <summary>
         /// Repeats the despawn teardown; each step tolerates already having run, since the
-        /// sustainers and effecter are nulled after ending and RemoveAllHediffs returns early when
-        /// there is no map.
+        /// sustainers and effecter are nulled after ending and RemoveAllHediffs finds no hediff
+        /// left to remove.
         /// </summary>
         public override void PostDestroy(DestroyMode mode, Map previousMap)
         {
             EndAllSustainers();
             CleanupPullEffecter();
-            RemoveAllHediffs();
+            RemoveAllHediffs(previousMap);
             base.PostDestroy(mode, previousMap);
         }
 
@@ -906,11 +907,11 @@ namespace TheZoneAnomalies
         /// Strips both the slow and the lock hediff from living pawns within effectRadius + 2; used
         /// on despawn, destroy and when the area empties.
         /// </summary>
-        private void RemoveAllHediffs()
+        private void RemoveAllHediffs(Map previousMap = null)
         {
-            Map map = parent.Map;
-            // After the parent leaves the map there is nothing to scan, so the method does
-            // nothing.
+            Map map = previousMap ?? parent.Map;
+            // With no map handed in and none on the parent there is nothing to scan, so the
+            // method does nothing.
             if (map == null)
                 return;
             IntVec3 center = parent.Position;

@@ -94,8 +94,8 @@ namespace TheZoneAnomalies
             float minDistToPlayerStart = minDistToPlayerStartPct * mapMinDim;
             List<IntVec3> placedCenters = new List<IntVec3>();
             // The count comes from mod settings, clamped to 1–20 and ordered, so a min of 5 and
-            // max of 2 yields 2–5.
-            IntRange clampedCount = TheZoneAnomaliesMod.Settings.EffectiveClusterCount;
+            // max of 2 yields 2–5; with no settings loaded the step's own clusterCount is used.
+            IntRange clampedCount = TheZoneAnomaliesMod.Settings?.EffectiveClusterCount ?? clusterCount;
             int totalClusters = clampedCount.RandomInRange;
             IntVec3 playerStartSpot = GetPlayerStartSpot();
             // The tracker is created and added to the map's components if the map doesn't already

@@ -94,8 +94,12 @@ namespace TheZoneAnomalies.Tests
             Map map = MakeMap();
             Spawn("Zone_Vortex", 10, 10, map);
             Pawn pawn = PlacePawn("Colonist", Faction.OfPlayer, 12, 12, map);
+            Thing gone = Spawn("Zone_Vortex", 40, 40, map);
+            Pawn freed = PlacePawn("Colonist", Faction.OfPlayer, 42, 42, map);
             Tick(60);
-            Assert.True(Has(pawn, "Zone_VortexSlow"));
+            Assert.True(Has(pawn, "Zone_VortexSlow") && Has(freed, "Zone_VortexSlow"));
+            gone.Destroy();
+            Assert.False(Has(freed, "Zone_VortexSlow"));
             Tick(90);
             Assert.True(Has(pawn, "Zone_VortexLock"));
             Tick(400);

@@ -25,6 +25,17 @@ namespace TheZoneAnomalies.Tests
             Assert.True(Tally.Of("destroyed", "Granite") > 0 && Tally.Of("destroyed", "Plant_Grass") > 0);
         }
 
+        [Fact]
+        public void GenerationWithoutLoadedSettingsUsesTheStepsClusterCount()
+        {
+            TheZoneAnomaliesMod.Settings = null;
+
+            Map map = SurfaceMap();
+
+            Assert.True(map.GetComponent<MapComponent_AnomalyTracker>().anomaliesSpawned);
+            Assert.NotEmpty(Anomalies(map));
+        }
+
         [Theory]
         [InlineData("Underground", "Surface")]
         [InlineData("Base_Player", "Orbit")]
@@ -110,6 +121,7 @@ namespace TheZoneAnomalies.Tests
             Assert.NotEmpty(after);
             Assert.DoesNotContain(after, t => t.def.defName == "Zone_Phantom");
             Assert.Null(Step.playerStartOverride);
+            Assert.Contains(Step.anomalyDefs, d => d.defName == "Zone_Phantom");
             Assert.Contains("[TheZoneAnomalies] Anomaly clusters respawned during emission.", Log.Lines);
         }
 
