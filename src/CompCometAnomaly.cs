@@ -127,7 +127,8 @@ namespace TheZoneAnomalies
 
             foreach (IntVec3 cell in recentCells)
             {
-                List<Thing> things = cell.GetThingList(map);
+                // Copied because a pawn the flame kills leaves the cell's live list.
+                List<Thing> things = new List<Thing>(cell.GetThingList(map));
                 for (int i = 0; i < things.Count; i++)
                 {
                     Pawn pawn = things[i] as Pawn;
@@ -238,6 +239,8 @@ namespace TheZoneAnomalies
         {
             base.PostExposeData();
             Scribe_Collections.Look(ref recentCells, "recentCells", LookMode.Value);
+            // A save with no stored trail loads the list as null; start it empty instead.
+            recentCells ??= new List<IntVec3>();
             Scribe_Values.Look(ref lastPosition, "lastPosition", IntVec3.Invalid);
         }
     }

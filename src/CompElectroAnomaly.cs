@@ -257,7 +257,8 @@ namespace TheZoneAnomalies
                     IntVec3 cell = new IntVec3(center.x + x, 0, center.z + z);
                     if (!cell.InBounds(map))
                         continue;
-                    List<Thing> things = cell.GetThingList(map);
+                    // Copied because a pawn the burst kills leaves the cell's live list.
+                    List<Thing> things = new List<Thing>(cell.GetThingList(map));
                     for (int i = 0; i < things.Count; i++)
                     {
                         Pawn pawn = things[i] as Pawn;

@@ -61,16 +61,19 @@ namespace TheZoneAnomalies
         /// <summary>
         /// The fleck timers start at random values, so pools spawned together drift apart. Both
         /// damage timers start at one full interval, so the first burn and buildup checks come
-        /// damageIntervalTicks after spawn.
+        /// damageIntervalTicks after spawn. A load keeps the saved timers.
         /// </summary>
         public override void PostSpawnSetup(bool respawningAfterLoad)
         {
             base.PostSpawnSetup(respawningAfterLoad);
-            ResetAcidCloudTimer();
-            ResetDenseMistTimer();
-            ResetGreenPulseTimer();
-            ticksUntilDamage = Props.damageIntervalTicks;
-            ticksUntilAdjacentToxic = Props.damageIntervalTicks;
+            if (!respawningAfterLoad)
+            {
+                ResetAcidCloudTimer();
+                ResetDenseMistTimer();
+                ResetGreenPulseTimer();
+                ticksUntilDamage = Props.damageIntervalTicks;
+                ticksUntilAdjacentToxic = Props.damageIntervalTicks;
+            }
             UpdateSustainers();
         }
 

@@ -92,11 +92,15 @@ namespace TheZoneAnomalies
         public override void PostSpawnSetup(bool respawningAfterLoad)
         {
             base.PostSpawnSetup(respawningAfterLoad);
-            ResetAcidCloudTimer();
-            ResetDenseMistTimer();
-            ResetGreenPulseTimer();
-            // The first buildup pass comes one full interval after spawn.
-            ticksUntilAdjacentToxic = Props.damageIntervalTicks;
+            // A load keeps the saved timers.
+            if (!respawningAfterLoad)
+            {
+                ResetAcidCloudTimer();
+                ResetDenseMistTimer();
+                ResetGreenPulseTimer();
+                // The first buildup pass comes one full interval after spawn.
+                ticksUntilAdjacentToxic = Props.damageIntervalTicks;
+            }
             // A fresh spawn seeds the trail with the spawn cell, so the zone around the cloud is
             // live before it first moves. After a load, the saved trail and lastPosition are kept
             // instead.
@@ -432,6 +436,7 @@ namespace TheZoneAnomalies
             // its danger zone, because PostSpawnSetup seeds the trail only on a fresh spawn.
             Scribe_Collections.Look(ref recentCells, "recentCells",
                 LookMode.Value);
+            recentCells ??= new List<IntVec3>();
             Scribe_Values.Look(ref lastPosition, "lastPosition", IntVec3.Invalid);
             Scribe_Values.Look(ref ticksUntilAcidCloud,    "ticksUntilAcidCloud",    0);
             Scribe_Values.Look(ref ticksUntilDenseMist,    "ticksUntilDenseMist",    0);

@@ -86,7 +86,8 @@ namespace TheZoneAnomalies
 		protected virtual void ApplyDamageToOccupants()
 		{
 			Map map = parent.Map;
-			List<Thing> thingList = parent.Position.GetThingList(map);
+			// Copied because a pawn the damage kills leaves the cell's live list.
+			List<Thing> thingList = new List<Thing>(parent.Position.GetThingList(map));
 			for (int i = 0; i < thingList.Count; i++)
 			{
 				if (thingList[i] is Pawn pawn && !pawn.Dead)

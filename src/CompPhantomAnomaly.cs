@@ -340,7 +340,7 @@ namespace TheZoneAnomalies
 			var debrisFleck = DefDatabase<FleckDef>.GetNamedSilentFail("ThrownDebris");
 			if (debrisFleck != null)
 			{
-				for (int i = 0; i < Rand.Range(3, 7); i++)
+				for (int i = 0, n = Rand.Range(3, 7); i < n; i++)
 				{
 					Vector3 jitter = new Vector3(
 						Rand.Range(-0.4f, 0.4f), 0f, Rand.Range(-0.4f, 0.4f));
@@ -351,7 +351,7 @@ namespace TheZoneAnomalies
 			var bouncingFleck = DefDatabase<FleckDef>.GetNamedSilentFail("BouncingDebris");
 			if (bouncingFleck != null)
 			{
-				for (int i = 0; i < Rand.Range(2, 5); i++)
+				for (int i = 0, n = Rand.Range(2, 5); i < n; i++)
 				{
 					Vector3 jitter = new Vector3(
 						Rand.Range(-0.4f, 0.4f), 0f, Rand.Range(-0.4f, 0.4f));

@@ -73,10 +73,14 @@ public class CompPsyFieldAnomaly : ThingComp
     {
         base.PostSpawnSetup(respawningAfterLoad);
         // Random start offsets keep fields spawned together from pulsing in sync; spawned at tick
-        // 1000, the first eyes appear somewhere in ticks 1000 to 1059.
-        nextCocoonTick = Find.TickManager.TicksGame + Rand.Range(0, 60);
-        nextDistortionTick = Find.TickManager.TicksGame + Rand.Range(0, 45);
-        ResetActiveSoundTimer();
+        // 1000, the first eyes appear somewhere in ticks 1000 to 1059. A load keeps the saved
+        // timers.
+        if (!respawningAfterLoad)
+        {
+            nextCocoonTick = Find.TickManager.TicksGame + Rand.Range(0, 60);
+            nextDistortionTick = Find.TickManager.TicksGame + Rand.Range(0, 45);
+            ResetActiveSoundTimer();
+        }
     }
 
     public override void PostDeSpawn(Map map, DestroyMode mode = DestroyMode.Vanish)

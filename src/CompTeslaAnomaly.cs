@@ -222,7 +222,8 @@ public class CompTeslaAnomaly : CompPatrollingAnomaly
                 if (!c.InBounds(map))
                     continue;
 
-                List<Thing> thingsInCell = c.GetThingList(map);
+                // Copied because a pawn the burst kills leaves the cell's live list.
+                List<Thing> thingsInCell = new List<Thing>(c.GetThingList(map));
                 for (int i = 0; i < thingsInCell.Count; i++)
                 {
                     if (thingsInCell[i] is Pawn pawn && !pawn.Dead)

@@ -117,7 +117,7 @@ namespace TheZoneAnomalies
 
                 Vector3 launchFrom = Position.ToVector3Shifted();
                 // The projectile is spawned on the rock's own cell; any exception from the spawn
-                // or launch is swallowed, and the finally block still removes the rock.
+                // or launch is logged, and the finally block still removes the rock.
                 var proj = (Projectile)GenSpawn.Spawn(projDef, Position, Map);
                 if (proj != null)
                 {
@@ -127,8 +127,9 @@ namespace TheZoneAnomalies
                         ProjectileHitFlags.All, preventFriendlyFire: false, equipment: null);
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                Log.Error($"[TheZoneAnomalies] Phantom rock throw failed: {ex}");
             }
             finally
             {

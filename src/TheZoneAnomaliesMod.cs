@@ -19,6 +19,8 @@ namespace TheZoneAnomalies
         /// checks it before use.
         /// </summary>
         public static ModSettings_TheZoneAnomalies Settings;
+        private string minBuf;
+        private string maxBuf;
 
         public TheZoneAnomaliesMod(ModContentPack content) : base(content)
         {
@@ -36,13 +38,13 @@ namespace TheZoneAnomalies
             Rect row1 = listing.GetRect(24f);
             Rect row2 = listing.GetRect(24f);
             Widgets.Label(row1.LeftHalf().LeftPartPixels(120f), "Minimum clusters:");
-            string minBuf = Settings.minClusterCount.ToString();
-            // The text buffer is rebuilt from the field every frame. Each field accepts 1–20 on
-            // its own, so a minimum above the maximum can be entered; EffectiveClusterCount
-            // reorders the pair when it is read.
+            minBuf ??= Settings.minClusterCount.ToString();
+            // The text buffers are kept across frames, so partial input survives. Each field
+            // accepts 1–20 on its own, so a minimum above the maximum can be entered;
+            // EffectiveClusterCount reorders the pair when it is read.
             Widgets.TextFieldNumeric(row1.LeftHalf().RightPartPixels(60f), ref Settings.minClusterCount, ref minBuf, 1f, 20f);
             Widgets.Label(row2.LeftHalf().LeftPartPixels(120f), "Maximum clusters:");
-            string maxBuf = Settings.maxClusterCount.ToString();
+            maxBuf ??= Settings.maxClusterCount.ToString();
             Widgets.TextFieldNumeric(row2.LeftHalf().RightPartPixels(60f), ref Settings.maxClusterCount, ref maxBuf, 1f, 20f);
             listing.Gap();
             listing.Label("Enable / disable individual anomaly types:");

@@ -86,6 +86,8 @@ namespace TheZoneAnomalies.Tests
             PlacePawn("Colonist", Faction.OfPlayer, 6, 6, map);
             Spawn("Zone_PsyField", 30, 30, map);
             PlacePawn("Colonist", Faction.OfPlayer, 30, 31, map);
+            Spawn("Zone_Comet", 50, 10, map);
+            Spawn("Zone_Gas", 50, 50, map);
             Tick(150);
             string first = Path.GetTempFileName(), second = Path.GetTempFileName();
 
@@ -93,14 +95,16 @@ namespace TheZoneAnomalies.Tests
             Game.Load(first);
             Game.Save(second);
 
-            // Cosmetic timers (ticksUntil..., nextCocoonTick, nextDistortionTick) are re-rolled by the comps on every spawn, a load included.
-            string Kept(string path) => Regex.Replace(File.ReadAllText(path), @"<(ticksUntil\w+|nextCocoonTick|nextDistortionTick)>-?\d+</\w+>", "");
-            Assert.Equal(Kept(first), Kept(second));
+            Assert.Equal(File.ReadAllText(first), File.ReadAllText(second));
             var tracker = Find.Maps[0].GetComponent<MapComponent_AnomalyTracker>();
             Assert.True(tracker.anomaliesSpawned);
             Assert.Equal(new IntVec3(60, 0, 60), tracker.playerStartSpot);
             Assert.Contains("<cooldownTicks>150</cooldownTicks>", File.ReadAllText(second));
             Assert.Contains(Find.Maps[1].listerThings.AllThings.OfType<Pawn>(), p => p.health.hediffSet.hediffs.Any(h => h is Hediff_PsyDamage));
+            // A save from before the patrollers kept their trail loads and ticks on.
+            File.WriteAllText(first, Regex.Replace(File.ReadAllText(first), @"<recentCells>.*?</recentCells>", "", RegexOptions.Singleline));
+            Game.Load(first);
+            Tick(10);
             File.Delete(first);
             File.Delete(second);
         }
