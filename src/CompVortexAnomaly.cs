@@ -141,14 +141,14 @@ namespace TheZoneAnomalies
 
         /// <summary>
         /// Repeats the despawn teardown; each step tolerates already having run, since the
-        /// sustainers and effecter are nulled after ending and RemoveAllHediffs finds no hediff
-        /// left to remove.
+        /// sustainers and effecter are nulled after ending and RemoveAllHediffs returns early when
+        /// there is no map.
         /// </summary>
         public override void PostDestroy(DestroyMode mode, Map previousMap)
         {
             EndAllSustainers();
             CleanupPullEffecter();
-            RemoveAllHediffs(previousMap);
+            RemoveAllHediffs();
             base.PostDestroy(mode, previousMap);
         }
 
