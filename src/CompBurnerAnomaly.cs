@@ -102,7 +102,7 @@ namespace TheZoneAnomalies
 
     public class CompBurnerAnomaly : ThingComp
     {
-        private Effecter activeEffecterInstance;
+        private Effecter currentEffecter;
         /// <summary>
         /// Raw stimulus phase. IsActive additionally masks it to false while suppressed.
         /// </summary>
@@ -185,7 +185,7 @@ namespace TheZoneAnomalies
                 // Keep the effecter and sustainers down while suppressed; on
                 // the last suppressed tick restore the dormant effecter and
                 // sounds.
-                if (activeEffecterInstance != null) CleanupEffecter();
+                if (currentEffecter != null) CleanupEffecter();
                 EndAllSustainers();
                 // Example: Disable(600) keeps the burner silent for 600 ticks. On the tick the
                 // counter reaches 0, the burner is set dormant and its dormant effecter and sound
@@ -232,9 +232,9 @@ namespace TheZoneAnomalies
 
             // Tick the effecter every frame so its interval-driven subeffects
             // run smoothly instead of bursting on the proximity cadence.
-            if (activeEffecterInstance != null)
+            if (currentEffecter != null)
             {
-                activeEffecterInstance.EffectTick(parent, parent);
+                currentEffecter.EffectTick(parent, parent);
 
                 // Retrigger the effecter periodically so its one-shot
                 // subeffects keep showing.
@@ -250,10 +250,10 @@ namespace TheZoneAnomalies
                     if (ticksUntilRetrigger <= 0)
                     {
                         // A target at the parent's cell, passed as both source and destination.
-                        TargetInfo stub = new TargetInfo(
+                        TargetInfo target = new TargetInfo(
                             parent.Position, parent.Map, false
                         );
-                        activeEffecterInstance.Trigger(stub, stub);
+                        currentEffecter.Trigger(target, target);
                         ticksUntilRetrigger = retriggerInterval;
                     }
                 }
@@ -530,7 +530,7 @@ namespace TheZoneAnomalies
 
             // Active spawns at activeEffecterScale; dormant at 1.0.
             float scale = active ? Props.activeEffecterScale : 1f;
-            activeEffecterInstance = def.Spawn(
+            currentEffecter = def.Spawn(
                 parent.Position, parent.Map, scale
             );
 
@@ -598,10 +598,10 @@ namespace TheZoneAnomalies
 
         private void CleanupEffecter()
         {
-            if (activeEffecterInstance != null)
+            if (currentEffecter != null)
             {
-                activeEffecterInstance.Cleanup();
-                activeEffecterInstance = null;
+                currentEffecter.Cleanup();
+                currentEffecter = null;
             }
         }
 

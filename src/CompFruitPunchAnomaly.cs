@@ -208,7 +208,7 @@ namespace TheZoneAnomalies
             // If the def gives no damageDef, the burn uses AcidBurn.
             DamageDef dmgDef = Props.damageDef ?? DamageDefOf.AcidBurn;
 
-            bool playedBurnSound = false;
+            bool anyHit = false;
             // Copied with ToList because TakeDamage can kill a pawn and change the cell's thing
             // list while the loop is still walking it.
             List<Thing> things = parent.Position.GetThingList(map).ToList();
@@ -221,13 +221,12 @@ namespace TheZoneAnomalies
                     // can take different damage on the same tick.
                     int amount = Props.damageRange.RandomInRange;
                     p.TakeDamage(new DamageInfo(dmgDef, amount, 0f, -1f, parent));
-                    // The flag only records that at least one pawn was hit, and it gates all the
-                    // follow-up effects below.
-                    playedBurnSound = true;
+                    // At least one pawn was hit, which gates all the follow-up effects below.
+                    anyHit = true;
                 }
             }
 
-            if (playedBurnSound)
+            if (anyHit)
             {
                 (parent as Building_AnomalyHazard)?.TriggerWildAnimalPanic();
 

@@ -107,8 +107,8 @@ namespace TheZoneAnomalies
 			if (string.IsNullOrEmpty(Props.trailFleckDefName))
 				return;
 
-			var flecDef = DefDatabase<FleckDef>.GetNamedSilentFail(Props.trailFleckDefName);
-			if (flecDef == null)
+			var fleckDef = DefDatabase<FleckDef>.GetNamedSilentFail(Props.trailFleckDefName);
+			if (fleckDef == null)
 				return;
 
 			Map map = parent.Map;
@@ -117,7 +117,7 @@ namespace TheZoneAnomalies
 			FleckMaker.Static(
 				loc,
 				map,
-				flecDef,
+				fleckDef,
 				Props.trailFleckScale * Rand.Range(0.8f, 1.2f));
 		}
 

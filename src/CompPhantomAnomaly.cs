@@ -129,17 +129,17 @@ namespace TheZoneAnomalies
 		{
 			Map map = parent.Map;
 			IntVec3 center = parent.Position;
-			IntVec3 offset = center + new IntVec3(Rand.Range(-3, 4), 0, Rand.Range(-3, 4));
+			IntVec3 cell = center + new IntVec3(Rand.Range(-3, 4), 0, Rand.Range(-3, 4));
 
-			if (!offset.InBounds(map))
+			if (!cell.InBounds(map))
 				return;
 
 			var def = DefDatabase<EffecterDef>.GetNamedSilentFail(Props.dormantEffecterDefName);
 			if (def == null)
 				return;
 
-			var eff = def.Spawn(offset, map);
-			var target = new TargetInfo(offset, map);
+			var eff = def.Spawn(cell, map);
+			var target = new TargetInfo(cell, map);
 			eff.Trigger(target, target);
 			eff.Cleanup();
 		}
@@ -159,10 +159,10 @@ namespace TheZoneAnomalies
 					// (8,8) at 128 is skipped.
 					if (x * x + z * z > r2)
 						continue;
-					var offset = new IntVec3(center.x + x, 0, center.z + z);
-					if (!offset.InBounds(map))
+					var cell = new IntVec3(center.x + x, 0, center.z + z);
+					if (!cell.InBounds(map))
 						continue;
-					var things = offset.GetThingList(map);
+					var things = cell.GetThingList(map);
 					for (int i = 0; i < things.Count; i++)
 					{
 						if (things[i] is Pawn p && !p.Dead)
@@ -184,13 +184,13 @@ namespace TheZoneAnomalies
 			{
 				for (int z = -r; z <= r; z++)
 				{
-					var offset = new IntVec3(center.x + x, 0, center.z + z);
-					if (!offset.InBounds(map))
+					var cell = new IntVec3(center.x + x, 0, center.z + z);
+					if (!cell.InBounds(map))
 						continue;
 					int dist2 = x * x + z * z;
 					if (dist2 > r2)
 						continue;
-					var things = offset.GetThingList(map);
+					var things = cell.GetThingList(map);
 					for (int i = 0; i < things.Count; i++)
 					{
 						if (things[i] is Pawn p && !p.Dead)
@@ -306,11 +306,11 @@ namespace TheZoneAnomalies
 		{
 			Map map = parent.Map;
 			IntVec3 center = parent.Position;
-			IntVec3 offset = center
+			IntVec3 cell = center
 				+ new IntVec3(Rand.Range(-2, 3), 0, Rand.Range(-2, 3));
-			if (!offset.InBounds(map))
+			if (!cell.InBounds(map))
 			{
-				offset = center;
+				cell = center;
 			}
 
 			// Wind-up window = a third of the cooldown, floored at 30 ticks.
@@ -319,7 +319,7 @@ namespace TheZoneAnomalies
 			if (windupDef == null)
 				return;
 
-			var windupRock = GenSpawn.Spawn(windupDef, offset, map) as PhantomWindupRock;
+			var windupRock = GenSpawn.Spawn(windupDef, cell, map) as PhantomWindupRock;
 			if (windupRock == null)
 				return;
 
@@ -332,11 +332,11 @@ namespace TheZoneAnomalies
 
 			if (Props.rockSpawnSound != null)
 			{
-				Props.rockSpawnSound.PlayOneShot(new TargetInfo(offset, map));
+				Props.rockSpawnSound.PlayOneShot(new TargetInfo(cell, map));
 			}
 
 			// Visual cue: debris kickback at the wind-up site telegraphs the launch.
-			Vector3 cueLoc = offset.ToVector3Shifted();
+			Vector3 cueLoc = cell.ToVector3Shifted();
 			var debrisFleck = DefDatabase<FleckDef>.GetNamedSilentFail("ThrownDebris");
 			if (debrisFleck != null)
 			{
@@ -362,8 +362,8 @@ namespace TheZoneAnomalies
 			var effecterDef = DefDatabase<EffecterDef>.GetNamedSilentFail("ImpactSmallDustCloud");
 			if (effecterDef != null)
 			{
-				var eff = effecterDef.Spawn(offset, map);
-				var cueTarget = new TargetInfo(offset, map);
+				var eff = effecterDef.Spawn(cell, map);
+				var cueTarget = new TargetInfo(cell, map);
 				eff.Trigger(cueTarget, cueTarget);
 				eff.Cleanup();
 			}
@@ -399,10 +399,10 @@ namespace TheZoneAnomalies
 				{
 					if (x * x + z * z > r2)
 						continue;
-					var offset = new IntVec3(center.x + x, 0, center.z + z);
-					if (!offset.InBounds(map))
+					var cell = new IntVec3(center.x + x, 0, center.z + z);
+					if (!cell.InBounds(map))
 						continue;
-					var things = offset.GetThingList(map);
+					var things = cell.GetThingList(map);
 					for (int i = 0; i < things.Count; i++)
 					{
 						if (things[i] is Pawn p && !p.Dead)

@@ -52,9 +52,9 @@ public class CompPsyFieldAnomaly : ThingComp
     private static FleckDef cachedDarkHighlightRing;
 
     // State.
-    private int nextCocoonTick;
+    private int nextEyesTick;
     /// <summary>
-    /// Like nextCocoonTick above, which schedules the eye flecks, this is an absolute game tick
+    /// Like nextEyesTick above, which schedules the eye flecks, this is an absolute game tick
     /// compared with TicksGame, not a countdown.
     /// </summary>
     private int nextDistortionTick;
@@ -77,7 +77,7 @@ public class CompPsyFieldAnomaly : ThingComp
         // timers.
         if (!respawningAfterLoad)
         {
-            nextCocoonTick = Find.TickManager.TicksGame + Rand.Range(0, 60);
+            nextEyesTick = Find.TickManager.TicksGame + Rand.Range(0, 60);
             nextDistortionTick = Find.TickManager.TicksGame + Rand.Range(0, 45);
             ResetActiveSoundTimer();
         }
@@ -115,12 +115,12 @@ public class CompPsyFieldAnomaly : ThingComp
         // Timed-cycle FX - gap randomized, FX picked inside Spawn from active state.
         int now = Find.TickManager.TicksGame;
 
-        if (now >= nextCocoonTick)
+        if (now >= nextEyesTick)
         {
             SpawnEyes(active);
             // At tick 5000 an active field schedules its next eyes around 5020 to 5040, and an
             // idle one around 5080 to 5140.
-            nextCocoonTick = now + (active ? Rand.Range(20, 40) : Rand.Range(80, 140));
+            nextEyesTick = now + (active ? Rand.Range(20, 40) : Rand.Range(80, 140));
         }
 
         if (now >= nextDistortionTick)
@@ -395,7 +395,7 @@ public class CompPsyFieldAnomaly : ThingComp
         base.PostExposeData();
         // The sustainer is not saved; the next UpdateSustainers recreates it if this field is
         // still the speaker.
-        Scribe_Values.Look(ref nextCocoonTick, "nextCocoonTick", 0);
+        Scribe_Values.Look(ref nextEyesTick, "nextCocoonTick", 0);
         Scribe_Values.Look(ref nextDistortionTick, "nextDistortionTick", 0);
         Scribe_Values.Look(ref useDistortionA, "useDistortionA", true);
         Scribe_Values.Look(ref ticksUntilActiveSound, "ticksUntilActiveSound", 0);

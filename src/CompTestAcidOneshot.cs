@@ -27,11 +27,10 @@ namespace TheZoneAnomalies
     public class CompTestAcidOneshot : ThingComp
     {
         /// <summary>
-        /// Each entry pairs a live effecter with the absolute game tick at which it should stop,
-        /// whatever the second element is named; SpawnEffecterBurst adds entries and CompTick
-        /// removes them.
+        /// Each entry pairs a live effecter with the absolute game tick at which it should stop;
+        /// SpawnEffecterBurst adds entries and CompTick removes them.
         /// </summary>
-        private readonly List<(Effecter effecter, int ticksLeft)> runningBursts = new();
+        private readonly List<(Effecter effecter, int expireTick)> runningBursts = new();
         /// <summary>
         /// Holds only filth spawned by this comp, so cleanup never touches filth made by pawns or
         /// other code.

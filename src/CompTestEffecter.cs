@@ -37,14 +37,14 @@ namespace TheZoneAnomalies
         private readonly List<RunningEffecter> running = new List<RunningEffecter>();
 
         /// <summary>
-        /// label holds the EffecterDef's defName, which StartEffecter matches to replace a copy
-        /// already running; ticksLeft drops by one per CompTick.
+        /// StartEffecter matches defName to replace a copy already running; ticksLeft drops by one
+        /// per CompTick.
         /// </summary>
         private class RunningEffecter
         {
             public Effecter effecter;
             public int ticksLeft;
-            public string label = "";
+            public string defName = "";
         }
 
         /// <summary>
@@ -97,11 +97,11 @@ namespace TheZoneAnomalies
         {
             // Stop any effecter with the same name first
             for (int i = running.Count - 1; i >= 0; i--)
-                if (running[i].label == def.defName)
+                if (running[i].defName == def.defName)
                 { running[i].effecter.Cleanup(); running.RemoveAt(i); }
 
             var e = def.Spawn(parent.Position, parent.Map);
-            running.Add(new RunningEffecter { effecter = e, ticksLeft = ticks, label = def.defName });
+            running.Add(new RunningEffecter { effecter = e, ticksLeft = ticks, defName = def.defName });
         }
 
         public override IEnumerable<Gizmo> CompGetGizmosExtra()

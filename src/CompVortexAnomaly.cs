@@ -593,13 +593,13 @@ namespace TheZoneAnomalies
 
                 // Integer Rand.Range(-1, 2) yields -1, 0 or 1, so each victim lands on one of the
                 // 9 cells around and including the centre.
-                IntVec3 offset = center + new IntVec3(Rand.Range(-1, 2), 0, Rand.Range(-1, 2));
+                IntVec3 cell = center + new IntVec3(Rand.Range(-1, 2), 0, Rand.Range(-1, 2));
                 // An unwalkable or off-map pick leaves that victim where it was for this tick
                 // instead of retrying.
-                if (offset.InBounds(map) && (offset == center || offset.Walkable(map)))
+                if (cell.InBounds(map) && (cell == center || cell.Walkable(map)))
                 {
                     pawn.pather.StopDead();
-                    pawn.Position = offset;
+                    pawn.Position = cell;
                     pawn.Notify_Teleported(true, true);
                 }
             }
@@ -668,13 +668,13 @@ namespace TheZoneAnomalies
                 map.flecks.CreateFleck(data);
             }
 
-            FleckDef bugFleck = DefDatabase<FleckDef>.GetNamedSilentFail("SparkThrown");
-            if (bugFleck != null && Rand.Chance(0.5f))
+            FleckDef sparkFleck = DefDatabase<FleckDef>.GetNamedSilentFail("SparkThrown");
+            if (sparkFleck != null && Rand.Chance(0.5f))
             {
                 for (int i = 0; i < Rand.Range(1, 4); i++)
                 {
                     Vector3 pos = centerPos + new Vector3(Rand.Range(-0.5f, 0.5f), 0f, Rand.Range(-0.5f, 0.5f));
-                    FleckCreationData data = FleckMaker.GetDataStatic(pos, map, bugFleck, Rand.Range(0.5f, 1.2f));
+                    FleckCreationData data = FleckMaker.GetDataStatic(pos, map, sparkFleck, Rand.Range(0.5f, 1.2f));
                     data.velocityAngle = Rand.Range(0, 360);
                     data.velocitySpeed = Rand.Range(1f, 4f);
                     map.flecks.CreateFleck(data);

@@ -168,9 +168,8 @@ namespace TheZoneAnomalies
                 {
                     if (thing?.def == null)
                         continue;
-                    // Despite its name, this holds the def name, which is what IsEnabled looks up.
-                    string label = thing.def.defName;
-                    if (!settings.IsEnabled(label))
+                    string defName = thing.def.defName;
+                    if (!settings.IsEnabled(defName))
                     {
                         things.Add(thing);
                     }
