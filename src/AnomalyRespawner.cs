@@ -6,6 +6,7 @@
  * Generate runs. The start-spot override is cleared and the full def list put back in a finally
  * block, so both last only for this one Generate call.
  */
+using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
 using Verse;
@@ -48,7 +49,7 @@ namespace TheZoneAnomalies
             // Re-apply live settings so respawn reflects the current cluster
             // count and enabled anomaly types.
             ModSettings_TheZoneAnomalies settings = TheZoneAnomaliesMod.Settings;
-            System.Collections.Generic.List<ThingDef> allDefs = clustersStep.anomalyDefs;
+            List<ThingDef> allDefs = clustersStep.anomalyDefs;
             if (settings != null)
             {
                 clustersStep.clusterCount = settings.EffectiveClusterCount;
@@ -78,8 +79,7 @@ namespace TheZoneAnomalies
 
         // Drops disabled anomalies from the candidate pool. Without settings
         // the list is returned unchanged.
-        private static System.Collections.Generic.List<ThingDef> FilterEnabledDefs(
-                                                             System.Collections.Generic.List<ThingDef> defs)
+        private static List<ThingDef> FilterEnabledDefs(List<ThingDef> defs)
         {
             ModSettings_TheZoneAnomalies settings = TheZoneAnomaliesMod.Settings;
             if (settings == null) return defs;
@@ -91,7 +91,7 @@ namespace TheZoneAnomalies
         // lists during the loop.
         private static void DestroyAllAnomalies(Map map)
         {
-            System.Collections.Generic.List<Thing> targets = new System.Collections.Generic.List<Thing>();
+            List<Thing> targets = new List<Thing>();
             foreach (Thing thing in map.listerThings.AllThings)
             {
                 // Things with no def or no thingClass are skipped before the type tests.

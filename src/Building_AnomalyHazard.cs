@@ -7,6 +7,7 @@
  * cluster emit. ShouldAvoid drives the path-find cost, walk cost and danger check, and
  * DangerRadius is the virtual hook that widens GetOccupiedRect.
  */
+using System.Collections.Generic;
 using RimWorld;
 using UnityEngine;
 using Verse;
@@ -61,7 +62,7 @@ namespace TheZoneAnomalies
             int myId = thingIDNumber;
             IntVec3 myPos = Position;
 
-            System.Collections.Generic.List<Building> all = map.listerBuildings.allBuildingsNonColonist;
+            List<Building> all = map.listerBuildings.allBuildingsNonColonist;
             for (int i = 0; i < all.Count; i++)
             {
                 if (all[i] == this) continue;
@@ -183,20 +184,19 @@ namespace TheZoneAnomalies
             Map map = source.Map;
             if (map == null) return;
 
-            int r = radius;
-            int rSq = r * r;
+            int rSq = radius * radius;
             IntVec3 center = source.Position;
 
-            for (int dx = -r; dx <= r; dx++)
+            for (int dx = -radius; dx <= radius; dx++)
             {
-                for (int dz = -r; dz <= r; dz++)
+                for (int dz = -radius; dz <= radius; dz++)
                 {
                     // Circular test on squared offsets: with radius 8, (8,0) at 64 is included but
                     // (6,6) at 72 is not.
                     if (dx * dx + dz * dz > rSq) continue;
                     IntVec3 cell = new IntVec3(center.x + dx, 0, center.z + dz);
                     if (!cell.InBounds(map)) continue;
-                    System.Collections.Generic.List<Thing> things = cell.GetThingList(map);
+                    List<Thing> things = cell.GetThingList(map);
                     for (int i = 0; i < things.Count; i++)
                     {
                         // Only factionless, living, standing animals count, so tamed animals and

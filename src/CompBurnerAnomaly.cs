@@ -7,6 +7,7 @@
  * Sustainers follow the phase, and among dormant burners of one def only the lowest-ID one in a
  * cluster plays the idle drone.
  */
+using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
 using UnityEngine;
@@ -287,7 +288,7 @@ namespace TheZoneAnomalies
                 {
                     IntVec3 cell = new IntVec3(center.x + dx, 0, center.z + dz);
                     if (!cell.InBounds(map)) continue;
-                    System.Collections.Generic.List<Thing> things = cell.GetThingList(map);
+                    List<Thing> things = cell.GetThingList(map);
                     for (int i = 0; i < things.Count; i++)
                     {
                         // Any Pawn counts, including colonists, animals, hostiles and downed
@@ -305,7 +306,7 @@ namespace TheZoneAnomalies
         private bool AnyItemOnOwnTile()
         {
             Map map = parent.Map;
-            System.Collections.Generic.List<Thing> things = parent.Position.GetThingList(map);
+            List<Thing> things = parent.Position.GetThingList(map);
             for (int i = 0; i < things.Count; i++)
             {
                 Thing t = things[i];
@@ -326,7 +327,7 @@ namespace TheZoneAnomalies
 
             // Snapshot the tile list before iterating so any damage that triggers
             // pawn death (which removes from the grid list) doesn't skip entries.
-            System.Collections.Generic.List<Thing> onTile = parent.Position
+            List<Thing> onTile = parent.Position
                 .GetThingList(map)
                 .ToList();
             for (int i = 0; i < onTile.Count; i++)
@@ -371,7 +372,7 @@ namespace TheZoneAnomalies
                     if (dx == 0 && dz == 0) continue;
                     IntVec3 cell = new IntVec3(center.x + dx, 0, center.z + dz);
                     if (!cell.InBounds(map)) continue;
-                    System.Collections.Generic.List<Thing> onAdj = cell
+                    List<Thing> onAdj = cell
                         .GetThingList(map)
                         .ToList();
                     for (int i = 0; i < onAdj.Count; i++)
@@ -415,7 +416,7 @@ namespace TheZoneAnomalies
             Map map = parent.Map;
             // Snapshot so damage that destroys a thing mid-iteration
             // doesn't skip siblings.
-            System.Collections.Generic.List<Thing> onTile = parent.Position
+            List<Thing> onTile = parent.Position
                 .GetThingList(map)
                 .ToList();
 
@@ -489,7 +490,7 @@ namespace TheZoneAnomalies
         {
             Map map = parent.Map;
             IntVec3 center = parent.Position;
-            System.Collections.Generic.List<IntVec3> options = new System.Collections.Generic.List<IntVec3>();
+            List<IntVec3> options = new List<IntVec3>();
             for (int dx = -1; dx <= 1; dx++)
             {
                 for (int dz = -1; dz <= 1; dz++)
@@ -682,7 +683,7 @@ namespace TheZoneAnomalies
 
             // Only burners of this exact def are compared, so nearby burners of different defs
             // each choose their own speaker.
-            System.Collections.Generic.List<Thing> burners = map.listerThings
+            List<Thing> burners = map.listerThings
                 .ThingsOfDef(parent.def);
             for (int i = 0; i < burners.Count; i++)
             {
@@ -707,7 +708,7 @@ namespace TheZoneAnomalies
         {
             SoundInfo info = SoundInfo.InMap(
                 new TargetInfo(parent.Position, parent.Map, false),
-                Verse.Sound.MaintenanceType.None
+                MaintenanceType.None
             );
             // MaintenanceType.None means the sustainer needs no per-tick maintain call and keeps
             // running until EndSustainer ends it.

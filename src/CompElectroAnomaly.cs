@@ -71,7 +71,7 @@ namespace TheZoneAnomalies
         /// Dormant means no cooldown and no queued effecters. This gates scanning, ambient flecks
         /// and the idle sound, and peers read it when sharing that sound.
         /// </summary>
-        public bool IsDormant => cooldownTicksLeft <= 0 && !(burstEffectersRemaining > 0);
+        public bool IsDormant => cooldownTicksLeft <= 0 && burstEffectersRemaining <= 0;
 
         public override void PostSpawnSetup(bool respawningAfterLoad)
         {

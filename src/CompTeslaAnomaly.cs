@@ -84,14 +84,14 @@ public class CompTeslaAnomaly : CompPatrollingAnomaly
         // Effecters are cleaned up before the base despawn, so none outlive the anomaly on the
         // map.
         CleanupAllBursts();
-        CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+        EndSustainer(ref idleSustainer);
         base.PostDeSpawn(map, mode);
     }
 
     public override void PostDestroy(DestroyMode mode, Map previousMap)
     {
         CleanupAllBursts();
-        CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+        EndSustainer(ref idleSustainer);
         base.PostDestroy(mode, previousMap);
     }
 
@@ -205,7 +205,7 @@ public class CompTeslaAnomaly : CompPatrollingAnomaly
         if (BurstSoundDef != null)
             BurstSoundDef.PlayOneShot(new TargetInfo(parent.Position, parent.Map));
         // Pause sustained sound during event
-        CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+        EndSustainer(ref idleSustainer);
     }
 
     private void ApplyBurstDamage()
@@ -423,14 +423,14 @@ public class CompTeslaAnomaly : CompPatrollingAnomaly
     {
         if (parent == null || !parent.Spawned || parent.Map == null)
         {
-            CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+            EndSustainer(ref idleSustainer);
             return;
         }
 
         // Pause sustained sound while burst is active
         if (!IsDormant)
         {
-            CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+            EndSustainer(ref idleSustainer);
             return;
         }
 
@@ -441,7 +441,7 @@ public class CompTeslaAnomaly : CompPatrollingAnomaly
         }
         else
         {
-            CompPatrollingAnomaly.EndSustainer(ref idleSustainer);
+            EndSustainer(ref idleSustainer);
         }
     }
 

@@ -125,13 +125,12 @@ namespace TheZoneAnomalies
                     continue;
                 }
 
-                var captured = def;
                 yield return new Command_Action
                 {
                     defaultLabel = name,
                     defaultDesc = "Play effecter '" + name + "' for 2 seconds (120 ticks).",
                     icon = BaseContent.BadTex,
-                    action = () => StartEffecter(captured, 120)
+                    action = () => StartEffecter(def, 120)
                 };
             }
 
@@ -152,7 +151,6 @@ namespace TheZoneAnomalies
                     continue;
                 }
 
-                var captured = def;
                 // Spawns at the cell's shifted center vector with a new random scale between 0.8
                 // and 1.5 on each press.
                 yield return new Command_Action
@@ -160,7 +158,7 @@ namespace TheZoneAnomalies
                     defaultLabel = "F: " + name,
                     defaultDesc = "Spawn fleck '" + name + "' once on this tile.",
                     icon = BaseContent.BadTex,
-                    action = () => FleckMaker.Static(parent.Position.ToVector3Shifted(), parent.Map, captured, Rand.Range(0.8f, 1.5f))
+                    action = () => FleckMaker.Static(parent.Position.ToVector3Shifted(), parent.Map, def, Rand.Range(0.8f, 1.5f))
                 };
             }
 

@@ -116,25 +116,22 @@ namespace TheZoneAnomalies
             if (Props.effecterNames != null)
                 foreach (var name in Props.effecterNames)
                 {
-                    var captured = name;
                     yield return MakeGizmo(name, "Spawn effecter '" + name + "' for 2 seconds.",
-                        () => StartEffecter(captured));
+                        () => StartEffecter(name));
                 }
 
             if (Props.fleckNames != null)
                 foreach (var name in Props.fleckNames)
                 {
-                    var captured = name;
                     yield return MakeGizmo("F: " + name, "Spawn fleck '" + name + "' once.",
-                        () => SpawnFleck(captured));
+                        () => SpawnFleck(name));
                 }
 
             if (Props.explosionDamTypes != null)
                 foreach (var name in Props.explosionDamTypes)
                 {
-                    var captured = name;
                     yield return MakeGizmo("X: " + name, "Trigger zero-damage explosion with DamageDef '" + name + "' for visuals.",
-                        () => DoExplosion(captured));
+                        () => DoExplosion(name));
                 }
 
             // Stops effecters only; flecks and explosions are not tracked.

@@ -1091,14 +1091,13 @@ namespace TheZoneAnomalies
             // During a death sequence the phase label replaces the charge readout.
             if (deathPhase != DeathPhase.None)
             {
-                string phaseLabel = deathPhase switch
+                return deathPhase switch
                 {
                     DeathPhase.Pulling => "Vortex PULLING victims...",
                     DeathPhase.Rising => "Vortex RISING...",
                     DeathPhase.Cleanup => "Vortex dissipating...",
                     _ => "Vortex active"
                 };
-                return phaseLabel;
             }
 
             if (cooldownTicks > 0)
