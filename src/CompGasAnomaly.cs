@@ -100,12 +100,9 @@ namespace TheZoneAnomalies
                 ResetGreenPulseTimer();
                 // The first buildup pass comes one full interval after spawn.
                 ticksUntilAdjacentToxic = Props.damageIntervalTicks;
-            }
-            // A fresh spawn seeds the trail with the spawn cell, so the zone around the cloud is
-            // live before it first moves. After a load, the saved trail and lastPosition are kept
-            // instead.
-            if (!respawningAfterLoad)
-            {
+                // A fresh spawn seeds the trail with the spawn cell, so the zone around the cloud
+                // is live before it first moves. After a load, the saved trail and lastPosition
+                // are kept instead.
                 lastPosition = parent.Position;
                 recentCells.Add(parent.Position);
             }
