@@ -53,7 +53,8 @@ foreach (string raw in File.ReadAllLines(args[0]))
             }
             break;
         case "restart":
-            foreach (Mod mod in LoadedModManager.ModHandles) Activator.CreateInstance(mod.GetType(), mod.Content);
+            for (int i = 0; i < LoadedModManager.ModHandles.Count; i++)
+                LoadedModManager.ModHandles[i] = (Mod)Activator.CreateInstance(LoadedModManager.ModHandles[i].GetType(), LoadedModManager.ModHandles[i].Content);
             break;
         case "gizmo":
             string label = string.Join(" ", a.Skip(3));
